@@ -13,8 +13,10 @@ namespace Flare.Credentials {
   readonly RSA rsa; readonly CngKey cng;
   DeviceKey(RSA rsa, CngKey cng) { this.rsa = rsa; this.cng = cng; }
   static CspParameters Container(string name, bool existing) {
-   // Provider type 24 (RSA with AES) is the one that can sign SHA-256.
-   var csp = new CspParameters(24, null, name) { Flags = CspProviderFlags.UseMachineKeyStore | CspProviderFlags.UseNonExportableKey };
+   // Provider type 24 (RSA with AES) is the one that can sign SHA-256. Mono's file key store can
+   // only persist a key it can export, so the Windows CSP alone is asked to keep it non-exportable.
+   var csp = new CspParameters(24, null, name) { Flags = CspProviderFlags.UseMachineKeyStore };
+   if (Environment.OSVersion.Platform == PlatformID.Win32NT) csp.Flags |= CspProviderFlags.UseNonExportableKey;
    if (existing) csp.Flags |= CspProviderFlags.UseExistingKey;
    return csp;
   }
