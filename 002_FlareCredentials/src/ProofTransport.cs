@@ -37,7 +37,11 @@ namespace Flare.Credentials {
     request.ContentType = url.AbsolutePath == "/v1/flares" ? "application/zip" : "application/json"; request.ContentLength = body.Length;
     using (Stream output = request.GetRequestStream()) output.Write(body, 0, body.Length);
    }
-   using (var response = (HttpWebResponse)request.GetResponse()) return Read(response, limit);
+   using (var response = (HttpWebResponse)request.GetResponse()) {
+    // With redirects off a 3xx reply does not throw by itself; it is no answer either.
+    if ((int)response.StatusCode < 200 || (int)response.StatusCode > 299) throw new WebException("Relay reply was not 2xx.", WebExceptionStatus.ProtocolError);
+    return Read(response, limit);
+   }
   }
   /// <summary>
   /// Reads one byte past the limit so an oversized reply is refused instead of cut short.
