@@ -81,8 +81,10 @@ namespace Flare
                 foreach (string gateway in adapter.gateways)
                     if (gateways.Count < 2 && gateways.Add(gateway)) { string target = gateway, label = "Gateway · " + adapter.name; latencyTasks.Add(Task.Run(() => Measure(target, label))); }
             }
-            foreach (string target in new[] { "1.1.1.1", "8.8.8.8" }) { string captured = target; latencyTasks.Add(Task.Run(() => Measure(captured, "External ICMP"))); }
-            Task<TraceEvidence> traceTask = Task.Run(() => Trace("1.1.1.1"));
+            // FLARE_PROBE_TARGETS (comma-separated) replaces the external targets; its first entry is also traced.
+            string[] external = Array.ConvertAll((Environment.GetEnvironmentVariable("FLARE_PROBE_TARGETS") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), t => t.Trim()); if (external.Length == 0) external = new[] { "1.1.1.1", "8.8.8.8" };
+            foreach (string target in external) { string captured = target; latencyTasks.Add(Task.Run(() => Measure(captured, "External ICMP"))); }
+            Task<TraceEvidence> traceTask = Task.Run(() => Trace(external[0]));
             try
             {
                 string script;
