@@ -8,15 +8,8 @@ using Xunit;
 
 /// <summary>Per-user state (Program.Root) in a private folder; probes stay on loopback.</summary>
 static class DataTestHome {
-    static DataTestHome() {
-        // The UI tests' home sets XDG_DATA_HOME unconditionally; running it first keeps Program.Root
-        // from moving under a test that compares it twice.
-        Type ui = typeof(DataTestHome).Assembly.GetType("UiTestHome");
-        if (ui != null) System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(ui.TypeHandle);
-        Environment.SetEnvironmentVariable("FLARE_PROBE_TARGETS", "127.0.0.1");
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_DATA_HOME")))
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "flare-data-tests-" + Guid.NewGuid().ToString("N")));
-    }
+    // UiTestHome sets the probe targets and the per-user folder for every test class.
+    static DataTestHome() { Directory.CreateDirectory(UiTestHome.Data); }
     internal static void Ready() { }
     static DiagnosticReport sample;
     /// <summary>One snapshot built from the real collectors (each takes its unavailable branch here).</summary>
