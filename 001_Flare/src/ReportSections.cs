@@ -178,7 +178,7 @@ namespace Flare {
             string findings = Findings(root);
             string output = html.Substring(0, start + 6) + findings + root.Render() + html.Substring(end);
             if (findings.Length > 0) output = output.Replace("<nav aria-label='Report sections'>", "<nav aria-label='Report sections'><a href=#attention>Needs attention</a>");
-            string[] ids = new string[] { "overview", "changes", "screens", "actions", "network", "peripherals", "hardware", "services", "security", "context", "installations" };
+            string[] ids = new string[] { "overview", "changes", "diagnostics", "screens", "actions", "network", "peripherals", "hardware", "services", "security", "context", "installations" };
             // Nav links whose section id no longer exists after pruning are removed, so no link
             // points at a removed section.
             foreach (string id in ids) if (!Regex.IsMatch(output, "\\bid=[\"']?" + id + "(?:[\"']|[ >])")) output = Regex.Replace(output, "<a href=#" + id + ">[^<]*</a>", "");

@@ -13,16 +13,16 @@ using System.Web.Script.Serialization;
 namespace Flare.Credentials {
  /// <summary>
  /// The local pipe between Flare.exe and the broker. Each message is a 4-byte little-endian length
- /// and UTF-8 JSON. Each side checks the executable at the other end: the client that the server
- /// runs the expected broker, the server that the caller runs the bound client; the caller's SID
- /// comes from impersonating the pipe client, never from the request.
+ /// and UTF-8 JSON. The client proves the server by the pipe's owner (only SYSTEM can create a pipe
+ /// owned by SYSTEM) and sends the broker's hash, which the server checks against its own
+ /// executable; the server checks that the caller runs the bound client. The caller's SID comes
+ /// from impersonating the pipe client, never from the request.
  /// </summary>
  internal sealed class BrokerPipe : IDisposable {
   const int FrameLimit = 40 * 1024 * 1024;
-  readonly string pipeName, clientPath, clientHash, stableId; readonly BrokerOperations operations;
+  readonly string pipeName, clientPath, clientHash, stableId; readonly BrokerOperations operations; string serverHash;
   readonly CancellationTokenSource stop = new CancellationTokenSource(); Thread worker;
   [DllImport("kernel32.dll", SetLastError = true)] static extern bool GetNamedPipeClientProcessId(IntPtr pipe, out uint processId);
-  [DllImport("kernel32.dll", SetLastError = true)] static extern bool GetNamedPipeServerProcessId(IntPtr pipe, out uint processId);
   internal BrokerPipe(string pipeName, string clientPath, string clientHash, BrokerOperations operations, string stableId) { this.pipeName = pipeName; this.clientPath = Path.GetFullPath(clientPath); this.clientHash = clientHash; this.operations = operations; this.stableId = stableId; }
   static JavaScriptSerializer Json() { return new JavaScriptSerializer { MaxJsonLength = FrameLimit, RecursionLimit = 48 }; }
   static void Write(Stream stream, byte[] data) { stream.Write(BitConverter.GetBytes(data.Length), 0, 4); stream.Write(data, 0, data.Length); stream.Flush(); }
@@ -42,8 +42,9 @@ namespace Flare.Credentials {
   }
   internal void Start() {
    if (worker != null) throw new InvalidOperationException("Pipe already started.");
+   using (Process self = Process.GetCurrentProcess()) serverHash = Wire.Hash(File.ReadAllBytes(self.MainModule.FileName));
    // SYSTEM owns the pipe; interactive users may only connect, read and write.
-   var security = new PipeSecurity();
+   var security = new PipeSecurity(); security.SetOwner(new SecurityIdentifier("S-1-5-18"));
    security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-5-18"), PipeAccessRights.FullControl, AccessControlType.Allow));
    security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-5-4"), PipeAccessRights.ReadWrite, AccessControlType.Allow));
    var first = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
@@ -68,7 +69,7 @@ namespace Flare.Credentials {
    uint client; if (!GetNamedPipeClientProcessId(server.SafePipeHandle.DangerousGetHandle(), out client)) throw new UnauthorizedAccessException("Pipe client unknown.");
    Peer(client, clientPath, clientHash);
    var request = Json().Deserialize<Dictionary<string, object>>(new UTF8Encoding(false, true).GetString(frame));
-   if (request == null || request.Count != 4 || !Equals(request["stableId"], stableId) || !(request["operation"] is string)) throw new UnauthorizedAccessException("Pipe request is for another installation.");
+   if (request == null || request.Count != 5 || !Equals(request["stableId"], stableId) || !Equals(request["serverHash"], serverHash) || !(request["operation"] is string)) throw new UnauthorizedAccessException("Pipe request is for another installation or broker.");
    var args = request["args"] as Dictionary<string, object>; object payload = request["payload"];
    if (args == null || (payload != null && !(payload is string))) throw new InvalidDataException("Invalid pipe request.");
    string sid = null; server.RunAsClient(() => { using (WindowsIdentity caller = WindowsIdentity.GetCurrent()) sid = caller.User.Value; });
@@ -77,9 +78,8 @@ namespace Flare.Credentials {
   internal static byte[] Call(string pipeName, string serverPath, string serverHash, string operation, Dictionary<string, object> args, byte[] payload, string stableId) {
    using (var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.Identification)) {
     pipe.Connect(5000);
-    uint server; if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out server)) throw new UnauthorizedAccessException("Pipe server unknown.");
-    Peer(server, Path.GetFullPath(serverPath), serverHash);
-    Write(pipe, Encoding.UTF8.GetBytes(Json().Serialize(new Dictionary<string, object> { {"stableId",stableId},{"operation",operation},{"args",args ?? new Dictionary<string, object>()},{"payload",payload == null ? null : Convert.ToBase64String(payload)} })));
+    if (!new SecurityIdentifier("S-1-5-18").Equals(pipe.GetAccessControl().GetOwner(typeof(SecurityIdentifier)))) throw new UnauthorizedAccessException("Pipe server is not SYSTEM.");
+    Write(pipe, Encoding.UTF8.GetBytes(Json().Serialize(new Dictionary<string, object> { {"stableId",stableId},{"serverHash",serverHash},{"operation",operation},{"args",args ?? new Dictionary<string, object>()},{"payload",payload == null ? null : Convert.ToBase64String(payload)} })));
     return Read(pipe);
    }
   }

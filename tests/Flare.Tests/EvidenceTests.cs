@@ -77,7 +77,7 @@ public class EvidenceTests {
         Assert.Equal(true, request["serviceRequest"]);
         string html = File.ReadAllText(Path.Combine(flare.folder, "report.html"));
         Assert.Contains("New laptop please", html);
-        Assert.DoesNotContain("<a href=#network>", html);
+        Assert.DoesNotContain("<a href=#network>", html); Assert.DoesNotContain("<a href=#diagnostics>", html);
         Assert.StartsWith("Service request " + flare.id.Substring(0, 8).ToUpperInvariant(), flare.TicketReplySubject);
         Assert.Throws<InvalidDataException>(() => Evidence.SaveService("tray", "", "x", "not-an-email", null));
     }

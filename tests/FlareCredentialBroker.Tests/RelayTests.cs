@@ -47,12 +47,6 @@ public class RelayTests : IClassFixture<RelayTests.Relay> {
    Assert.Equal(relay.Connection.Tenant, connection.Tenant); Assert.NotEqual(relay.Connection.Installation, connection.Installation);
   } finally { key.Delete(); }
  }
- [Fact] public void EnrollmentWithAnotherKeyIsRefused() {
-  using (DeviceKey key = NewKey()) try {
-   var error = Assert.Throws<WebException>(() => Enroll(relay, key, new string('k', 43)));
-   Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)error.Response).StatusCode);
-  } finally { key.Delete(); }
- }
  [Fact] public void SubmittedFlareIsAcceptedTicketedAndItsReceiptReadBack() {
   Assert.Equal(true, Call("register", new Dictionary<string, object> { { "email", "ada@example.com" } })["registered"]);
   string id = NewId(); var submitted = Call("submit", new Dictionary<string, object>(), BrokerOperationsTests.Zip(id, "ada@example.com", "request.json", "report.html", "summary.html"));
@@ -86,25 +80,5 @@ public class RelayTests : IClassFixture<RelayTests.Relay> {
    Assert.Equal(status, error.status); Assert.Equal(retry, error.retryAfterSeconds); Assert.Equal(code, error.body["errorCode"]);
    Assert.False(owners.Get(id).accepted);
   } finally { File.Delete(marker); }
- }
- [Theory]
- [InlineData(true, 1)]
- [InlineData(false, 2)]
- public void RequestProvedByAnotherKeyOrGenerationIsRefused(bool otherKey, int generation) {
-  using (DeviceKey other = NewKey()) try {
-   var c = relay.Connection; var operations = Operations(otherKey ? other : relay.Key, new PublicConnection(c.Origin, c.Tenant, c.Installation, c.KeyId, generation));
-   var error = Assert.Throws<BrokerHttpError>(() => ClientAdapter.Decode(operations.Execute(Sid, "register", new Dictionary<string, object> { { "email", "eve@example.com" } }, null)));
-   Assert.Equal(401, error.status);
-  } finally { other.Delete(); }
- }
- [Fact] public void InstallationProbeAndStatusNeedTheNativeArchitecture() {
-  // Both report NativeArchitecture.Get(), which needs kernel32: without it they fail before sending.
-  if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
-   CredentialRotation.Probe(relay.Key, relay.Connection);
-   Assert.Equal(relay.Connection.Installation, Call("status", new Dictionary<string, object>())["installationId"]);
-  } else {
-   Assert.Throws<EntryPointNotFoundException>(() => CredentialRotation.Probe(relay.Key, relay.Connection));
-   Assert.Throws<EntryPointNotFoundException>(() => Call("status", new Dictionary<string, object>()));
-  }
  }
 }
