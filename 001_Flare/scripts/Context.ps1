@@ -26,7 +26,7 @@ function Tcp($target, $port) {
     $client = New-Object System.Net.Sockets.TcpClient
     try {
         $attempt = $client.BeginConnect($target, $port, $null, $null)
-        if (-not $attempt.AsyncWaitHandle.WaitOne(3000)) { return 'TCP timeout' }
+        if (-not $attempt.AsyncWaitHandle.WaitOne(1000)) { return 'TCP timeout' }
         $client.EndConnect($attempt); 'TCP connected'
     } catch { 'TCP connection failed' } finally { $client.Close() }
 }

@@ -9,7 +9,7 @@ foreach ($s in @(Get-Service Spooler, stisvc)) { $services += [ordered]@{ name =
 $printers = @()
 try {
     foreach ($p in @(Get-CimInstance Win32_Printer -ErrorAction Stop)) {
-        $queue = Get-Printer -Name $p.Name; $port = Get-PrinterPort -Name $p.PortName; $driver = Get-PrinterDriver -Name $p.DriverName
+        $queue = Get-Printer -Name $p.Name; $port = Get-PrinterPort -Name $p.PortName; $driver = Get-PrinterDriver -Name $p.DriverName | Select-Object -First 1
         $v = [uint64]$driver.DriverVersion
         $jobs = @()
         foreach ($j in @(Get-PrintJob -PrinterName $p.Name | Select-Object -First 50)) {
