@@ -458,8 +458,10 @@ namespace Flare.Credentials
                 {
                     string previous = (string)state["previous"]; Dictionary<string, object> oldSettings = Json.Deserialize<Dictionary<string, object>>(previous); string oldClient = (string)oldSettings["clientPath"];
                     Require(oldClient == Client || oldClient == RepairClient);
-                    // Rollback restores only if the binaries on disk are byte-identical to the
-                    // copies saved at prepare.
+                    // Bootstrap overwrote the repair copies, so an install that ran from them gets
+                    // the copies saved at prepare back. Rollback restores only if the binaries on
+                    // disk are byte-identical to those copies.
+                    if (oldClient == RepairClient) { Copy(Path.Combine(RepairRoot, "previous.exe"), RepairClient); Copy(Path.Combine(RepairRoot, "previous-broker.exe"), RepairBroker); }
                     Require(Wire.Hash(File.ReadAllBytes(oldClient)) == Wire.Hash(File.ReadAllBytes(Path.Combine(RepairRoot, "previous.exe"))));
                     Require(Wire.Hash(File.ReadAllBytes(oldClient == Client ? Broker : RepairBroker)) == Wire.Hash(File.ReadAllBytes(Path.Combine(RepairRoot, "previous-broker.exe"))));
                     ServiceSettings.Store(PrivateRoot, "service.json", oldSettings); ServiceSettings settings = ServiceSettings.Load(PrivateRoot); Confirm(settings);
