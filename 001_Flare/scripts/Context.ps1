@@ -60,7 +60,7 @@ if (Wants 'performance') {
     $m = Get-CimInstance Win32_PerfFormattedData_PerfOS_Memory
     $rows = New-Object System.Collections.ArrayList
     if ($m) {
-        [void]$rows.Add([string[]]@('PercentCommittedBytesInUse', ([double]$m.PercentCommittedBytesInUse).ToString()))
+        [void]$rows.Add([string[]]@('PercentCommittedBytesInUse', ([double]$m.PercentCommittedBytesInUse).ToString([Globalization.CultureInfo]::InvariantCulture)))
         [void]$rows.Add([string[]]@('CommittedMB', ([math]::Round($m.CommittedBytes / 1MB)).ToString()))
         [void]$rows.Add([string[]]@('CommitLimitMB', ([math]::Round($m.CommitLimit / 1MB)).ToString()))
         [void]$rows.Add([string[]]@('AvailableMB', ([string]$m.AvailableMBytes)))

@@ -122,8 +122,9 @@ namespace Flare
             string id = group.id ?? "";
             if (id == "restarts" || id == "memory-errors" || id == "profile-errors" || id == "tls-errors" || id == "task-errors" || id == "task-results") return true;
             if (id == "activation") return row.Count > 1 && (row[1] == "Unlicensed" || row[1] == "Notification" || row[1] == "Non-genuine grace");
-            // Example: "92.5" flags, "89.9" does not; parsing uses the current culture.
-            if (id == "memory-commit" && row.Count > 1 && row[0] == "PercentCommittedBytesInUse") { double committed; return double.TryParse(row[1], out committed) && committed >= 90; }
+            // Example: "92.5" flags, "89.9" does not; the script writes and this parses the
+            // invariant culture.
+            if (id == "memory-commit" && row.Count > 1 && row[0] == "PercentCommittedBytesInUse") { double committed; return double.TryParse(row[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out committed) && committed >= 90; }
             if (id == "https") return row.Count > 1 && (row[1].StartsWith("Connection error:") || Regex.IsMatch(row[1], @"^HTTP 5\d\d$"));
             if (id == "reboot" || id == "update-errors" || id.StartsWith("crashes-") || id == "share-errors" || id == "logon-errors" || id == "display-errors") return true;
             if (id == "shares") return row.Count > 2 && (string.Equals(row[2], "Unavailable", StringComparison.OrdinalIgnoreCase) || string.Equals(row[2], "Disconnected", StringComparison.OrdinalIgnoreCase));

@@ -257,7 +257,7 @@ sealed class RequestForm : Form {
                                 // pages.
                                 foreach (Control control in Controls) if (!ReferenceEquals(control, supportLogo) && !ReferenceEquals(control, supportCompany) && control.Top >= 132 && control.Top < 667) control.Visible = true;
                                 capture.Visible = review.Visible = !serviceRequest; serviceNote.Visible = serviceRequest;
-                                SetDeliveryLayout(false);
+                                RefreshPeople(); SetDeliveryLayout(false);
                                 status.Text = "Could not save. Your details are still here. Try again.";
                                 send.Enabled = requesterEmail.Enabled = category.Enabled = issue.Enabled = capture.Enabled = review.Enabled = personArrow.Enabled = true;
                             }
@@ -454,9 +454,7 @@ sealed class RequestForm : Form {
             mobile.GotFocus += delegate { mobileSurface.FieldFocused = true; mobileSurface.Invalidate(); };
             mobile.LostFocus += delegate { mobileSurface.FieldFocused = false; mobileSurface.Invalidate(); };
             text("Your mobile number is confidential and used only for support, including helping verify your identity when you contact us. It will never be sold or shared.", 474, 48, new Font("Segoe UI", 8.5f), RequestStyle.Muted);
-            // This lookup compares the untrimmed box text, unlike the trimmed comparison used
-            // elsewhere.
-            RequesterProfile person = RequesterStore.LoadAccount().users.Find(delegate(RequesterProfile x) { return string.Equals(x.email, requesterEmail.Text, StringComparison.OrdinalIgnoreCase); });
+            RequesterProfile person = RequesterStore.LoadAccount().users.Find(delegate(RequesterProfile x) { return string.Equals(x.email, requesterEmail.Text.Trim(), StringComparison.OrdinalIgnoreCase); });
             string pending = OptionalUpdateOutbox.PendingMobile(saved, requesterEmail.Text.Trim());
             // A pending number takes precedence and gets its own prompt.
             mobileGuard = new MobilePrefillGuard(pending ?? (person == null ? "" : person.mobile));
