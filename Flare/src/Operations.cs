@@ -140,8 +140,8 @@ namespace Flare
                 // fall through to the generic text.
                 if (user == null && http != null && http.status == 422 && http.body != null)
                 {
-                    object receiptStatus;
-                    string errorCode = http.body.TryGetValue("errorCode", out receiptStatus) ? Convert.ToString(receiptStatus) : "";
+                    object value;
+                    string errorCode = http.body.TryGetValue("errorCode", out value) ? Convert.ToString(value) : "";
                     string message = UserMessage(errorCode);
                     if (message != null) user = new RelayUserError(errorCode, message);
                 }
