@@ -122,10 +122,10 @@ namespace Flare.Credentials {
                     body = Json(new { email = owner.email, mobile, flareId });
                     break;
                 case "context":
-                    Keys(args, "id impact urgency"); string contextId = Id(args); ReportOwner context = Owned(contextId, sid);
+                    Keys(args, "id impact urgency"); string contextId = Id(args); ReportOwner contextOwner = Owned(contextId, sid);
                     int impact = Option(args, "impact"), urgency = Option(args, "urgency");
                     path = "/v1/flares/" + contextId + "/context"; method = "POST";
-                    body = Json(new { email = context.email, impact, urgency });
+                    body = Json(new { email = contextOwner.email, impact, urgency });
                     break;
                 default: throw new InvalidDataException("Operation is not supported.");
             }

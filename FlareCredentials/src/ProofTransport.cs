@@ -18,12 +18,12 @@ namespace Flare.Credentials {
    if (url.GetLeftPart(UriPartial.Authority) != connection.Origin.GetLeftPart(UriPartial.Authority)) throw new InvalidDataException("Relay path leaves the origin.");
    string timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(System.Globalization.CultureInfo.InvariantCulture);
    byte[] nonce = new byte[16]; using (var random = RandomNumberGenerator.Create()) random.GetBytes(nonce);
-   string once = BitConverter.ToString(nonce).Replace("-", "").ToLowerInvariant();
-   string proof = key.Sign("Flare-Proof-v2\n" + connection.Installation + "\n" + connection.Generation + "\n" + method + "\n" + url.PathAndQuery + "\n" + timestamp + "\n" + once + "\n" + Wire.Hash(body ?? new byte[0]));
+   string nonceHex = BitConverter.ToString(nonce).Replace("-", "").ToLowerInvariant();
+   string proof = key.Sign("Flare-Proof-v2\n" + connection.Installation + "\n" + connection.Generation + "\n" + method + "\n" + url.PathAndQuery + "\n" + timestamp + "\n" + nonceHex + "\n" + Wire.Hash(body ?? new byte[0]));
    return Send(method, url, body, limit, request => {
     request.Headers["X-Flare-Installation"] = connection.Installation; request.Headers["X-Flare-Key-Id"] = key.KeyId;
     request.Headers["X-Flare-Key-Generation"] = connection.Generation.ToString(System.Globalization.CultureInfo.InvariantCulture);
-    request.Headers["X-Flare-Timestamp"] = timestamp; request.Headers["X-Flare-Nonce"] = once; request.Headers["X-Flare-Signature"] = proof;
+    request.Headers["X-Flare-Timestamp"] = timestamp; request.Headers["X-Flare-Nonce"] = nonceHex; request.Headers["X-Flare-Signature"] = proof;
    });
   }
   /// <summary>

@@ -150,18 +150,18 @@ namespace Flare.Credentials
             case "mobile":
             {
                 Keys(args, "id mobile");
-                string id = Id(args); ReportOwner o = Owned(id, sid); string mobile = Text(args, "mobile", 40); Mobile(mobile);
+                string id = Id(args); ReportOwner owner = Owned(id, sid); string mobile = Text(args, "mobile", 40); Mobile(mobile);
                 path = "/v1/contact-mobile"; method = "POST";
-                body = Json(new { email = o.email, mobile = mobile, reportId = id });
+                body = Json(new { email = owner.email, mobile = mobile, reportId = id });
                 break;
             }
             case "context":
             {
                 Keys(args, "id impact urgency");
-                string id = Id(args); ReportOwner o = Owned(id, sid);
+                string id = Id(args); ReportOwner owner = Owned(id, sid);
                 int impact = Option(args, "impact"), urgency = Option(args, "urgency");
                 path = "/v1/flares/" + id + "/context"; method = "POST";
-                body = Json(new { email = o.email, impact = impact, urgency = urgency });
+                body = Json(new { email = owner.email, impact = impact, urgency = urgency });
                 break;
             }
             case "contact-mobile":
@@ -182,14 +182,14 @@ namespace Flare.Credentials
             if (response == null || response.Length > max) throw new InvalidDataException("Invalid broker response.");
             // Strict UTF-8 decoding throws on malformed response bytes instead of quietly
             // replacing them.
-            object body2 = json.DeserializeObject(new UTF8Encoding(false, true).GetString(response));
+            object parsed = json.DeserializeObject(new UTF8Encoding(false, true).GetString(response));
             // Any response containing a credential-named key, at any depth, is refused before it
             // reaches the caller.
-            NoSecrets(body2, 0);
+            NoSecrets(parsed, 0);
             // Ownership becomes accepted only for "submit" and only when the service echoes back
             // the same report id with no httpStatus field; an error body or a different id leaves
             // the record bound but unaccepted, so later lookups by this caller still fail.
-            if (reportId != null && body2 is Dictionary<string,object> b && !b.ContainsKey("httpStatus") && b.ContainsKey("id") && object.Equals(b["id"], reportId))
+            if (reportId != null && parsed is Dictionary<string,object> values && !values.ContainsKey("httpStatus") && values.ContainsKey("id") && object.Equals(values["id"], reportId))
                 owners.Accept(reportId, sid, evidence);
             return response;
         }
@@ -308,12 +308,12 @@ namespace Flare.Credentials
             ParentIntegrity(this.root);
             if (!Directory.Exists(this.root))
             {
-                System.Security.AccessControl.DirectorySecurity d = new System.Security.AccessControl.DirectorySecurity();
-                d.SetOwner(SystemSid); d.SetAccessRuleProtection(true, false);
-                d.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(SystemSid, System.Security.AccessControl.FileSystemRights.FullControl,
+                System.Security.AccessControl.DirectorySecurity security = new System.Security.AccessControl.DirectorySecurity();
+                security.SetOwner(SystemSid); security.SetAccessRuleProtection(true, false);
+                security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(SystemSid, System.Security.AccessControl.FileSystemRights.FullControl,
                     System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit,
                     System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
-                Directory.CreateDirectory(this.root, d);
+                Directory.CreateDirectory(this.root, security);
             }
             Validate(this.root, true);
         }

@@ -37,7 +37,7 @@ namespace Flare.Credentials {
         if (args.Length == 2 && args[0] == "--smoke") {
           // Smoke mode runs the service core against the given root and pipe without registering
           // with the service control manager.
-          using (var candidate = new BrokerService(args[1], "FlareCredentialBroker", "Flare-Credential-v2")) { candidate.StartCore(); candidate.StopCore(); }
+          using (var smoke = new BrokerService(args[1], "FlareCredentialBroker", "Flare-Credential-v2")) { smoke.StartCore(); smoke.StopCore(); }
           Console.WriteLine("PASS isolated service core startup/stop"); return 0;
         }
         // Any unrecognised argument shape is refused rather than falling through to service mode.

@@ -107,13 +107,13 @@ namespace Flare.Credentials
                 Is(database, "SELECT `Type` FROM `CustomAction` WHERE `Action`='ProductQuiesceRollback'", "11521");
                 foreach (string action in new[] { "ProductCommit", "ProductRemoveCommit" })
                     Is(database, "SELECT `Type` FROM `CustomAction` WHERE `Action`='" + action + "'", "11777"); // same, commit
-                int prepare = Int32.Parse(One(database, "SELECT `Sequence` FROM `InstallExecuteSequence` WHERE `Action`='RemoveExistingProducts'"));
+                int cleanup = Int32.Parse(One(database, "SELECT `Sequence` FROM `InstallExecuteSequence` WHERE `Action`='RemoveExistingProducts'"));
                 int execute = Int32.Parse(One(database, "SELECT `Sequence` FROM `InstallExecuteSequence` WHERE `Action`='InstallExecute'"));
                 int finalize = Int32.Parse(One(database, "SELECT `Sequence` FROM `InstallExecuteSequence` WHERE `Action`='InstallFinalize'"));
                 // RemoveExistingProducts has to run after InstallExecute and before
                 // InstallFinalize, so the old product is removed inside the same transaction as
                 // the new install.
-                Check(prepare > execute && prepare < finalize);
+                Check(cleanup > execute && cleanup < finalize);
                 Is(database, "SELECT `SDDLText` FROM `MsiLockPermissionsEx` WHERE `LockObject`='FlareExe'", "O:BAG:BAD:P(A;;FA;;;SY)(A;;FA;;;BA)(A;;FRFX;;;BU)");
                 Is(database, "SELECT `SDDLText` FROM `MsiLockPermissionsEx` WHERE `LockObject`='BrokerExe'", "O:BAG:BAD:P(A;;FA;;;SY)(A;;FA;;;BA)(A;;FRFX;;;BU)");
                 // A null path reads the summary stream of the database that is already open.
@@ -125,7 +125,7 @@ namespace Flare.Credentials
                     platform.ToString() == (manifest.architecture == "arm64" ? "Arm64;1033" : "x64;1033"));
                 string code = One(database, "SELECT `Value` FROM `Property` WHERE `Property`='ProductCode'");
                 // Only the braced GUID form is accepted, so the returned string has a fixed shape.
-                Guid paired; Check(Guid.TryParseExact(code, "B", out paired));
+                Guid parsed; Check(Guid.TryParseExact(code, "B", out parsed));
                 return code;
             }
             finally { if (summary != 0) { MsiCloseHandle(summary); } if (database != 0) { MsiCloseHandle(database); } }
