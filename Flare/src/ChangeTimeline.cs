@@ -38,17 +38,17 @@ namespace Flare
         /// </summary>
         internal static List<ChangeEntry> Entries(DiagnosticReport r)
         {
-            DateTimeOffset cutoff;
+            DateTimeOffset collected;
             var result = new List<ChangeEntry>();
-            if (!DateTimeOffset.TryParse(r.collected, out cutoff)) return result;
+            if (!DateTimeOffset.TryParse(r.collected, out collected)) return result;
             var seen = new HashSet<string>();
             Action<string, string, string, string, bool> add = (time, kind, title, target, dateOnly) => {
                 DateTimeOffset when;
                 // Keeps only records from the ten days up to collection, inclusive at both ends;
                 // for a collection at noon on the 20th the earliest kept is noon on the 10th.
                 // Unparseable times are dropped.
-                if (!DateTimeOffset.TryParse(time, out when) || when > cutoff ||
-                    when < cutoff.AddDays(-HistoryDays)) return;
+                if (!DateTimeOffset.TryParse(time, out when) || when > collected ||
+                    when < collected.AddDays(-HistoryDays)) return;
                 // Dedupes on the raw time text plus title, so the same event reported by two
                 // sources appears once; the same title at a different time is kept.
                 if (!seen.Add(time + "|" + title)) return;

@@ -79,11 +79,11 @@ namespace Flare
                 // HashSet keeps a gateway shared by two adapters from being measured twice.
                 if (adapter.status != "Up") continue;
                 foreach (string gateway in adapter.gateways)
-                    if (gateways.Count < 2 && gateways.Add(gateway)) { string target = gateway, label = "Gateway · " + adapter.name; latencyTasks.Add(Task.Run(() => Measure(target, label))); }
+                    if (gateways.Count < 2 && gateways.Add(gateway)) { string label = "Gateway · " + adapter.name; latencyTasks.Add(Task.Run(() => Measure(gateway, label))); }
             }
             // FLARE_PROBE_TARGETS (comma-separated) replaces the external targets; its first entry is also traced.
             string[] external = Array.ConvertAll((Environment.GetEnvironmentVariable("FLARE_PROBE_TARGETS") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), t => t.Trim()); if (external.Length == 0) external = new[] { "1.1.1.1", "8.8.8.8" };
-            foreach (string target in external) { string captured = target; latencyTasks.Add(Task.Run(() => Measure(captured, "External ICMP"))); }
+            foreach (string target in external) latencyTasks.Add(Task.Run(() => Measure(target, "External ICMP")));
             Task<TraceEvidence> traceTask = Task.Run(() => Trace(external[0]));
             try
             {
