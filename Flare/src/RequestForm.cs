@@ -219,7 +219,7 @@ sealed class RequestForm : Form {
             byte[] selectedImage = wantsCapture ? screenshot : null;
             // The lists are copied because the completion handler clears the originals on the UI
             // thread while the worker may still be reading the copies.
-            System.Collections.Generic.List<Activity> changes = wantsCapture ? new System.Collections.Generic.List<Activity>(activity) : new System.Collections.Generic.List<Activity>();
+            System.Collections.Generic.List<Activity> selectedActivity = wantsCapture ? new System.Collections.Generic.List<Activity>(activity) : new System.Collections.Generic.List<Activity>();
             System.Collections.Generic.List<ReplayFrame> selectedFrames = wantsCapture ? new System.Collections.Generic.List<ReplayFrame>(frames) : new System.Collections.Generic.List<ReplayFrame>();
             requesterEmail.Enabled = category.Enabled = issue.Enabled = capture.Enabled = review.Enabled = personArrow.Enabled = false;
             status.Text = serviceRequest ? "Saving your request…" : "Collecting diagnostics and saving…";
@@ -230,7 +230,7 @@ sealed class RequestForm : Form {
                     try {
                         response = serviceRequest
                             ? Evidence.SaveService(source, requester, description, emailAddress, personId)
-                            : Evidence.Save(source, requester, selectedCategory, description, "", changes, selectedImage, selectedFrames, captureStarted, diagnosticSnapshot.Result, emailAddress, personId, isSharedRequester);
+                            : Evidence.Save(source, requester, selectedCategory, description, "", selectedActivity, selectedImage, selectedFrames, captureStarted, diagnosticSnapshot.Result, emailAddress, personId, isSharedRequester);
                     } catch { }
                     // Delivery runs on this pool thread after the local save, so a relay failure
                     // still leaves a saved flare, and the receipt page reports it.
@@ -279,8 +279,8 @@ sealed class RequestForm : Form {
     /// </summary>
     void SetDeliveryLayout(bool delivery, bool mobileNotice = false) {
         layoutHeight = delivery ? (mobileNotice ? 880 : 784) : 712;
-        supportLogo.Top = layoutHeight - (64 + (mobileNotice ? 28 : 48));
-        supportCompany.Top = supportLogo.Top + 64 + 4;
+        supportLogo.Top = layoutHeight - (AppBranding.LogoHeight + (mobileNotice ? 28 : 48));
+        supportCompany.Top = supportLogo.Top + AppBranding.LogoHeight + 4;
         WindowFit.Apply(this, layoutHeight);
         Invalidate();
     }
@@ -453,7 +453,7 @@ sealed class RequestForm : Form {
             mobile.SetBounds(22, 430, 428, 25); page.Controls.Add(mobile); mobile.BringToFront();
             mobile.GotFocus += delegate { mobileSurface.FieldFocused = true; mobileSurface.Invalidate(); };
             mobile.LostFocus += delegate { mobileSurface.FieldFocused = false; mobileSurface.Invalidate(); };
-            text("Your mobile number is confidential and used only for support, including helping verify your identity when you contact us. It will never be sold or shared.", 474, 48, new Font("Segoe UI", 8.5f), RequestStyle.Muted);
+            text(ContactPrivacy.MobileNotice, 474, 48, new Font("Segoe UI", 8.5f), RequestStyle.Muted);
             RequesterProfile person = RequesterStore.LoadAccount().users.Find(delegate(RequesterProfile x) { return string.Equals(x.email, requesterEmail.Text.Trim(), StringComparison.OrdinalIgnoreCase); });
             string pending = OptionalUpdateOutbox.PendingMobile(saved, requesterEmail.Text.Trim());
             // A pending number takes precedence and gets its own prompt.
@@ -500,12 +500,12 @@ sealed class RequestForm : Form {
             });
             // While the relay asks for a delay, Retry stays disabled. The one-second timer
             // re-enables it once the delay reaches 0 and is disposed with the page.
-            int retry_delay = RelayClient.RetryDelaySeconds(saved);
-            if (retry_delay > 0) {
-                retry.Enabled = false; var retry_timer = new System.Windows.Forms.Timer { Interval = 1000 };
-                retry_timer.Tick += delegate { if (page.IsDisposed || retry.IsDisposed) { retry_timer.Dispose(); return; } if (RelayClient.RetryDelaySeconds(saved) == 0) { retry.Enabled = true; retry_timer.Dispose(); } };
-                page.Disposed += delegate { retry_timer.Dispose(); };
-                retry_timer.Start();
+            int retryDelay = RelayClient.RetryDelaySeconds(saved);
+            if (retryDelay > 0) {
+                retry.Enabled = false; var retryTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+                retryTimer.Tick += delegate { if (page.IsDisposed || retry.IsDisposed) { retryTimer.Dispose(); return; } if (RelayClient.RetryDelaySeconds(saved) == 0) { retry.Enabled = true; retryTimer.Dispose(); } };
+                page.Disposed += delegate { retryTimer.Dispose(); };
+                retryTimer.Start();
             }
             Button close = button("Done", 244, 414, 208, true, delegate { Close(); }); ((SoftButton)close).Positive = true;
         }
@@ -522,9 +522,8 @@ sealed class RequestForm : Form {
         System.Collections.Generic.List<RequesterProfile> people = RequesterStore.LoadAccount().users;
         foreach (RequesterProfile person in people)
             if (RequesterStore.ValidEmail(person.email)) {
-                RequesterProfile savedPerson = person;
                 ToolStripMenuItem choice = new ToolStripMenuItem(string.IsNullOrWhiteSpace(person.name) ? person.email : person.name + " · " + person.email);
-                choice.Click += delegate { ChoosePerson(savedPerson); };
+                choice.Click += delegate { ChoosePerson(person); };
                 peopleMenu.Items.Add(choice);
             }
         // The chooser arrow appears only when at least two valid people are remembered. The email

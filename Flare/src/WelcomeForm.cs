@@ -64,9 +64,9 @@ sealed class WelcomeForm : Form {
 		introduction.SetBounds(32, 432, 456, 142); Controls.Add(introduction);
 		{ var label = AddLabel(introduction.Controls, "Something isn’t working?", 18, 14, 420, 26, new Font("Segoe UI", 12F, FontStyle.Bold), RequestStyle.Ink); label.BackColor = Color.Transparent; }
 		introductionHint = AddLabel(introduction.Controls, "Send a flare to give support a clearer picture.", 18, 43, 420, 24, Font, RequestStyle.Muted); introductionHint.BackColor = Color.Transparent;
-		var fixedInformation = new SoftButton(false) { Text = "How flare works", Font = new Font("Segoe UI", 11F, FontStyle.Bold), BackColor = introduction.Fill, AccessibleName = "How flare works" };
-		fixedInformation.SetBounds(18, 78, 420, 46); introduction.Controls.Add(fixedInformation);
-		fixedInformation.Click += delegate { using (var info = new FlareInfoForm()) info.ShowDialog(this); };
+		var howItWorks = new SoftButton(false) { Text = "How flare works", Font = new Font("Segoe UI", 11F, FontStyle.Bold), BackColor = introduction.Fill, AccessibleName = "How flare works" };
+		howItWorks.SetBounds(18, 78, 420, 46); introduction.Controls.Add(howItWorks);
+		howItWorks.Click += delegate { using (var info = new FlareInfoForm()) info.ShowDialog(this); };
 		AppBranding.ConfigureLogo(logo);
 		logo.Location = new Point(32, 599); Controls.Add(logo);
 		companyLabel.SetBounds(32, 667, 456, 24); companyLabel.TextAlign = ContentAlignment.MiddleCenter; companyLabel.ForeColor = RequestStyle.Muted; Controls.Add(companyLabel);
@@ -145,7 +145,7 @@ sealed class WelcomeForm : Form {
 		Controls.Add(connectionPage); connectionPage.BringToFront();
 		// The connected layout is taller: the intro moves down to 574 and the logo to 741, and the
 		// company label sits 4 pixels below the 64-pixel logo at 809.
-		introduction.Top = 574; logo.Top = 741; companyLabel.Top = logo.Top + 64 + 4;
+		introduction.Top = 574; logo.Top = 741; companyLabel.Top = logo.Top + AppBranding.LogoHeight + 4;
 		// 846 and 730 must stay in step with the connected heights in ApplyBranding, otherwise a
 		// branding change would resize the window back.
 		WindowFit.Apply(this, AppBranding.Current.HasBranding ? 846 : 730);
@@ -161,7 +161,7 @@ sealed class WelcomeForm : Form {
 		// still prefilled.
 		var stored = RequesterStore.LoadAccount(null).users.Find(p => string.Equals(p.email, registeredEmail, StringComparison.OrdinalIgnoreCase));
 		mobile.Text = stored == null ? "" : stored.mobile ?? "";
-		AddLabel(connectionPage.Controls, "Your mobile number is confidential and used only for support, including helping verify your identity when you contact us. It will never be sold or shared.", 2, 254, 452, 46, new Font("Segoe UI", 8.5F), RequestStyle.Muted);
+		AddLabel(connectionPage.Controls, ContactPrivacy.MobileNotice, 2, 254, 452, 46, new Font("Segoe UI", 8.5F), RequestStyle.Muted);
 		mobileFeedback = AddLabel(connectionPage.Controls, requesterSaved ? "" : "Connected, but your details could not be saved on this PC.", 2, 305, 452, 22, new Font("Segoe UI", 9F), RequestStyle.Muted);
 		var done = new SoftButton(true) { Text = "Done", AccessibleName = "Finish registration" };
 		done.SetBounds(0, 328, 456, 42);
