@@ -5,7 +5,7 @@ internal const string ServiceId="FlareCredentialBroker";
 /// The service name and pipe name are parameters so the smoke test can run a separate core against
 /// another root.
 /// </summary>
-readonly string root;readonly string pipeName;DeviceKey key;BrokerPipe pipe;internal BrokerService(string root,string serviceId="FlareCredentialBroker",string pipeName="Flare-Credential-v2"){this.root=root;this.pipeName=pipeName;ServiceName=serviceId;CanStop=true;AutoLog=false;}
+readonly string root;readonly string pipeName;DeviceKey key;BrokerPipe pipe;internal BrokerService(string root,string serviceId=ServiceId,string pipeName=PipeName){this.root=root;this.pipeName=pipeName;ServiceName=serviceId;CanStop=true;AutoLog=false;}
 /// <summary>
 /// Startup refuses to run outside the SYSTEM account or twice on one instance; any failure after
 /// settings load runs StopCore so a half-opened key or pipe is not left behind before rethrowing.

@@ -94,31 +94,31 @@ namespace Flare.Credentials {
   /// </summary>
   static PublicConnection Next(PublicConnection old, DeviceKey key) { return new PublicConnection(old.Origin, old.Tenant, old.Installation, key.KeyId, checked(old.Generation + 1)); }
   internal static ServiceSettings Begin(ServiceSettings old, string newKeyName, string newProtection) {
-   using(var nk=DeviceKey.Open(newKeyName,newProtection)) {
+   using(var newKey=DeviceKey.Open(newKeyName,newProtection)) {
     // The journal is stored as "pending" before the server is contacted, so a crash after the
     // server accepts the new key can still be resumed.
     ServiceSettings.Store(old.root, "rotation.json", new{oldKeyName=old.keyName,oldProtection=old.protection,newKeyName,newProtection,connection=old.connection.Metadata(),phase="pending"});
-    return Send(old,nk,newKeyName,newProtection);
+    return Send(old,newKey,newKeyName,newProtection);
    }
   }
   static ServiceSettings Send(ServiceSettings old, DeviceKey next, string name, string protection) {
-   using(var old0=DeviceKey.Open(old.keyName,old.protection)) { var t=new ProofTransport(old0,old.connection);
+   using(var oldKey=DeviceKey.Open(old.keyName,old.protection)) { var transport=new ProofTransport(oldKey,old.connection);
    // The new key signs the installation, the current generation and its own public key, and the
    // request is sent under the old key's proof. For example, generation 4 expects the reply to
    // report generation 5.
-   var b=Json.Serialize(new{publicKey=next.PublicKey,expectedGeneration=old.connection.Generation,signature=next.Sign("Flare-Rotate-v2\n"+old.connection.Installation+"\n"+old.connection.Generation+"\n"+next.PublicKey)});
-   var r=t.Execute("POST","/v2/auth/rotate",System.Text.Encoding.UTF8.GetBytes(b),65536); var o=Json.Deserialize<Dictionary<string,object>>(System.Text.Encoding.UTF8.GetString(r));
-   var c=Next(old.connection,next);
+   var body=Json.Serialize(new{publicKey=next.PublicKey,expectedGeneration=old.connection.Generation,signature=next.Sign("Flare-Rotate-v2\n"+old.connection.Installation+"\n"+old.connection.Generation+"\n"+next.PublicKey)});
+   var response=transport.Execute("POST","/v2/auth/rotate",System.Text.Encoding.UTF8.GetBytes(body),65536); var reply=Json.Deserialize<Dictionary<string,object>>(System.Text.Encoding.UTF8.GetString(response));
+   var expected=Next(old.connection,next);
    // The reply must have exactly six fields, and each must equal the locally computed next
    // connection. Any drift aborts before settings change.
-   if(o==null||o.Count!=6||!object.Equals(o["authProtocol"],2)||!object.Equals(o["serverUrl"],c.Origin.GetLeftPart(UriPartial.Authority))||!object.Equals(o["id"],c.Tenant)||!object.Equals(o["installationId"],c.Installation)||!object.Equals(o["keyId"],c.KeyId)||!object.Equals(o["keyGeneration"],c.Generation)) throw new InvalidDataException("Rotation binding mismatch.");
-   return new ServiceSettings(old.root,name,protection,old.clientPath,old.clientHash,c);
+   if(reply==null||reply.Count!=6||!object.Equals(reply["authProtocol"],2)||!object.Equals(reply["serverUrl"],expected.Origin.GetLeftPart(UriPartial.Authority))||!object.Equals(reply["id"],expected.Tenant)||!object.Equals(reply["installationId"],expected.Installation)||!object.Equals(reply["keyId"],expected.KeyId)||!object.Equals(reply["keyGeneration"],expected.Generation)) throw new InvalidDataException("Rotation binding mismatch.");
+   return new ServiceSettings(old.root,name,protection,old.clientPath,old.clientHash,expected);
    }
   }
   internal static void Probe(DeviceKey key, PublicConnection connection) {
-   var t=new ProofTransport(key,connection);
+   var transport=new ProofTransport(key,connection);
    var body=Json.Serialize(new{deviceName=Environment.MachineName,agentVersion=System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(),architecture=NativeArchitecture.Get()});
-   var response=t.Execute("POST","/v1/installation",System.Text.Encoding.UTF8.GetBytes(body),65536);
+   var response=transport.Execute("POST","/v1/installation",System.Text.Encoding.UTF8.GetBytes(body),65536);
    var connected=Json.Deserialize<Dictionary<string,object>>(System.Text.Encoding.UTF8.GetString(response));
    if(connected==null||!object.Equals(connected["id"],connection.Tenant)||!object.Equals(connected["installationId"],connection.Installation)) throw new InvalidDataException("Recovered installation differs.");
   }
@@ -134,17 +134,17 @@ namespace Flare.Credentials {
    // Resuming is refused if the current settings belong to a different installation than the one
    // in the journal.
    if(current.connection.StableId!=old.StableId) throw new InvalidDataException("Rotation installation changed.");
-   var oldKey=new ServiceSettings(root,(string)j["oldKeyName"],(string)j["oldProtection"],current.clientPath,current.clientHash,old);
+   var oldSettings=new ServiceSettings(root,(string)j["oldKeyName"],(string)j["oldProtection"],current.clientPath,current.clientHash,old);
    var newName=(string)j["newKeyName"]; var newProtection=(string)j["newProtection"];
-   using(var nk=DeviceKey.Open(newName,newProtection)) {
-    var next=Next(old,nk);
+   using(var newKey=DeviceKey.Open(newName,newProtection)) {
+    var next=Next(old,newKey);
     // If the new key already works, the server committed the rotation and only local state is
     // missing.
-    try { Probe(nk,next); }
-    catch(System.Net.WebException x) { var h=x.Response as System.Net.HttpWebResponse; if(h==null||h.StatusCode!=System.Net.HttpStatusCode.Unauthorized) throw; h.Dispose(); using(var old0=DeviceKey.Open(oldKey.keyName,oldKey.protection)) Probe(old0,old); var committed=Send(oldKey,nk,newName,newProtection); Probe(nk,committed.connection); next=committed.connection; }
+    try { Probe(newKey,next); }
+    catch(System.Net.WebException x) { var h=x.Response as System.Net.HttpWebResponse; if(h==null||h.StatusCode!=System.Net.HttpStatusCode.Unauthorized) throw; h.Dispose(); using(var oldKey=DeviceKey.Open(oldSettings.keyName,oldSettings.protection)) Probe(oldKey,old); var committed=Send(oldSettings,newKey,newName,newProtection); Probe(newKey,committed.connection); next=committed.connection; }
     // Settings and the public record are written before the journal is marked "committed", so a
     // crash between them leaves a journal that resumes again.
-    var settings=new ServiceSettings(root,newName,newProtection,current.clientPath,current.clientHash,next); settings.Save(); BootstrapTransaction.Publish(publicRoot,next); ServiceSettings.Store(root,"rotation.json",new{oldKeyName=oldKey.keyName,oldProtection=oldKey.protection,newKeyName=newName,newProtection=newProtection,connection=old.Metadata(),phase="committed"}); return settings;
+    var settings=new ServiceSettings(root,newName,newProtection,current.clientPath,current.clientHash,next); settings.Save(); BootstrapTransaction.Publish(publicRoot,next); ServiceSettings.Store(root,"rotation.json",new{oldKeyName=oldSettings.keyName,oldProtection=oldSettings.protection,newKeyName=newName,newProtection=newProtection,connection=old.Metadata(),phase="committed"}); return settings;
    }
   }
   internal static Dictionary<string,object> RecoveryProof(DeviceKey replacement,string installation) {

@@ -81,9 +81,9 @@ namespace Flare.Credentials {
     while(p<=input.Length-4){uint n=BitConverter.ToUInt32(input, p); if(n==0) break; if(n<8 || n>(uint)(input.Length-p)) throw new InvalidDataException("Invalid launcher block."); if(BitConverter.ToUInt32(input, p+4)!=0xA0000007) w.Write(input, p, (int)n); p+=(int)n;}
     // The block is 0x314 bytes: an 8-byte header, a 260-byte ANSI path and a 520-byte Unicode
     // path, zero-padded.
-    w.Write(0x314U); w.Write(0xA0000007U); string relative="%LOCALAPPDATA%\\Flare\\Branding\\launcher.ico"; byte[] ansi=new byte[260], unicode=new byte[520];
+    w.Write(0x314U); w.Write(0xA0000007U); string iconPath="%LOCALAPPDATA%\\Flare\\Branding\\launcher.ico"; byte[] ansi=new byte[260], unicode=new byte[520];
     // The trailing zero dword restores the block-list terminator that the loop stopped at.
-    Encoding.Default.GetBytes(relative).CopyTo(ansi, 0); Encoding.Unicode.GetBytes(relative).CopyTo(unicode, 0); w.Write(ansi); w.Write(unicode); w.Write((uint)0); File.WriteAllBytes(link, ms.ToArray());
+    Encoding.Default.GetBytes(iconPath).CopyTo(ansi, 0); Encoding.Unicode.GetBytes(iconPath).CopyTo(unicode, 0); w.Write(ansi); w.Write(unicode); w.Write((uint)0); File.WriteAllBytes(link, ms.ToArray());
    }
   }
   internal static void Verify(string service, string client) {

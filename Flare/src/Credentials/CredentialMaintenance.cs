@@ -154,12 +154,12 @@ namespace Flare.Credentials {
     }
     internal static byte[] Request(string method, string path, byte[] body, int limit) {
       if (!WindowsIdentity.GetCurrent().IsSystem) throw new UnauthorizedAccessException("Maintenance requires SYSTEM.");
-      var serial = new JavaScriptSerializer { MaxJsonLength = 8192 };
+      var serializer = new JavaScriptSerializer { MaxJsonLength = 8192 };
       string architecture = NativeArchitecture.Get();
       // Only two operations pass: an installation POST, which always has the native architecture
       // added to its body, and a GET for a package path of the native architecture with a 64-hex
       // name.
-      if (method == "POST" && path == "/v1/installation") { var values = serial.Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(body)); values["architecture"] = architecture; body = Encoding.UTF8.GetBytes(serial.Serialize(values)); }
+      if (method == "POST" && path == "/v1/installation") { var values = serializer.Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(body)); values["architecture"] = architecture; body = Encoding.UTF8.GetBytes(serializer.Serialize(values)); }
       else if (method != "GET" || !System.Text.RegularExpressions.Regex.IsMatch(path ?? "", "\\A/v2/releases/windows/" + architecture + "/[a-f0-9]{64}\\.msi\\z")) throw new InvalidDataException("Unsupported maintenance operation.");
       var settings = ServiceSettings.Load(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "FlareCredential"));
       using (var key = DeviceKey.Open(settings.keyName, settings.protection)) return new ProofTransport(key, settings.connection).Execute(method, path, body, limit);

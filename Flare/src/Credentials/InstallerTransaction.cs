@@ -116,7 +116,7 @@ namespace Flare.Credentials
             // Flags 4 through 64 mark the string sections in order. Each has a 2-byte character
             // count, and flag 128 makes characters two bytes wide, so 10 Unicode characters take 2
             // + 20 = 22 bytes.
-            foreach (uint mask in new uint[] { 4, 8, 16, 32, 64 }) if ((flags & mask) != 0) { int byteLength = BitConverter.ToUInt16(bytes, position); position += 2 + byteLength * ((flags & 128) != 0 ? 2 : 1); }
+            foreach (uint mask in new uint[] { 4, 8, 16, 32, 64 }) if ((flags & mask) != 0) { int charCount = BitConverter.ToUInt16(bytes, position); position += 2 + charCount * ((flags & 128) != 0 ? 2 : 1); }
             // The extra data blocks must begin at least 4 bytes before the end, leaving room for
             // at least a size field or the zero terminator.
             if (position > bytes.Length - 4) throw new InvalidDataException("Invalid launcher data.");
@@ -422,9 +422,9 @@ namespace Flare.Credentials
             }
             if (action == "bootstrap")
             {
-                System.Reflection.AssemblyName a = System.Reflection.AssemblyName.GetAssemblyName(Client), b = System.Reflection.AssemblyName.GetAssemblyName(Broker);
+                System.Reflection.AssemblyName clientAssembly = System.Reflection.AssemblyName.GetAssemblyName(Client), brokerAssembly = System.Reflection.AssemblyName.GetAssemblyName(Broker);
                 // Client and broker must come from the same build.
-                Require(a.Name == "Flare" && b.Name == "FlareCredentialBroker" && a.Version == b.Version);
+                Require(clientAssembly.Name == "Flare" && brokerAssembly.Name == "FlareCredentialBroker" && clientAssembly.Version == brokerAssembly.Version);
                 Dictionary<string, object> state = State(); Copy(Client, RepairClient); Copy(Broker, RepairBroker); ServiceSettings settings;
                 if (Exists(SettingsPath)) settings = Rebind(Client);
                 else { state["phase"] = "enrolling"; Save(state); settings = BootstrapTransaction.Setup(server, Machine(), fields[3], Client, fields[4], PrivateRoot, PublicRoot, EnrollmentBootstrap.ReadKey(secret), haloCompanyName); }

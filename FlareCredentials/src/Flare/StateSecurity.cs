@@ -42,16 +42,16 @@ namespace Flare {
   public static void Prepare(string root){root=Path.GetFullPath(root);RejectRedirectedParents(root);FileAttributes attrs;if(Existing(root,out attrs))Validate(root,true);Directory.CreateDirectory(root,DirectoryAcl());SecureTree(root);}
   static bool Existing(string path,out FileAttributes attributes){try{attributes=File.GetAttributes(path);return true;}catch(FileNotFoundException){attributes=0;return false;}catch(DirectoryNotFoundException){attributes=0;return false;}}
   static void RejectRedirectedParents(string path){
-   // Parents owned by this service SID, or granting it rights, are accepted as well as SYSTEM and
-   // Administrators.
-   SecurityIdentifier wellKnownFallback=new SecurityIdentifier("S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464");
+   // Parents owned by TrustedInstaller, the owner of the Windows folders, or granting it rights, are
+   // accepted as well as SYSTEM and Administrators.
+   SecurityIdentifier trustedInstaller=new SecurityIdentifier("S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464");
    for(string parent=Path.GetDirectoryName(path);!string.IsNullOrEmpty(parent);parent=Path.GetDirectoryName(parent)){
     if((File.GetAttributes(parent)&FileAttributes.ReparsePoint)!=0)throw new IOException("Flare state cannot use redirected parent paths.");
     DirectorySecurity acl=Directory.GetAccessControl(parent);IdentityReference owner=acl.GetOwner(typeof(SecurityIdentifier));
-    if(!Trusted(owner)&&!owner.Equals(wellKnownFallback))throw new UnauthorizedAccessException("Flare state has an untrusted parent owner.");
+    if(!Trusted(owner)&&!owner.Equals(trustedInstaller))throw new UnauthorizedAccessException("Flare state has an untrusted parent owner.");
     // Inherit-only entries are skipped because they do not apply to the parent itself, only to
     // objects created below it.
-    foreach(FileSystemAccessRule rule in acl.GetAccessRules(true,true,typeof(SecurityIdentifier)))if(rule.AccessControlType==AccessControlType.Allow&&(rule.PropagationFlags&PropagationFlags.InheritOnly)==0&&(rule.FileSystemRights&(FileSystemRights.DeleteSubdirectoriesAndFiles|FileSystemRights.Delete|FileSystemRights.ChangePermissions|FileSystemRights.TakeOwnership))!=0&&!Trusted(rule.IdentityReference)&&!rule.IdentityReference.Equals(wellKnownFallback))throw new UnauthorizedAccessException("Flare state has a replaceable parent directory.");
+    foreach(FileSystemAccessRule rule in acl.GetAccessRules(true,true,typeof(SecurityIdentifier)))if(rule.AccessControlType==AccessControlType.Allow&&(rule.PropagationFlags&PropagationFlags.InheritOnly)==0&&(rule.FileSystemRights&(FileSystemRights.DeleteSubdirectoriesAndFiles|FileSystemRights.Delete|FileSystemRights.ChangePermissions|FileSystemRights.TakeOwnership))!=0&&!Trusted(rule.IdentityReference)&&!rule.IdentityReference.Equals(trustedInstaller))throw new UnauthorizedAccessException("Flare state has a replaceable parent directory.");
    }
   }
   public static void ValidatePath(string root,string path){
